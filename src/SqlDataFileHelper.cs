@@ -125,6 +125,11 @@ namespace InstallDBHelper
             });
         }
 
+        private static string GetConnectionString(string instanceName)
+        {
+            return string.Format(ConfigurationManager.AppSettings["ConnectionString"], instanceName);
+        }
+
         /// <summary>
         /// Runs the command on the instance through the ConnectionString of the program's configuration.
         /// A failure is logged and gives false.
@@ -134,8 +139,7 @@ namespace InstallDBHelper
         {
             try
             {
-                using (var connection = new SqlConnection(string.Format(
-                    ConfigurationManager.AppSettings["ConnectionString"], instanceName)))
+                using (var connection = new SqlConnection(GetConnectionString(instanceName)))
                 using (var command = connection.CreateCommand())
                 {
                     connection.Open();
@@ -155,8 +159,7 @@ namespace InstallDBHelper
         /// </summary>
         public static void ChangeSQLPassword(string instanceName, string oldPassword, string newPassword)
         {
-            var builder = new SqlConnectionStringBuilder(string.Format(
-                ConfigurationManager.AppSettings["ConnectionString"], instanceName));
+            var builder = new SqlConnectionStringBuilder(GetConnectionString(instanceName));
             SqlConnection.ChangePassword(new SqlConnectionStringBuilder
             {
                 DataSource = builder.DataSource,

@@ -60,13 +60,12 @@ namespace InstallDBHelper.Tests
             return PathOf(name);
         }
 
-        /// <summary>The folder of an HKLM key in Mono's registry emulation.</summary>
         public string KeyFolder(string subKey)
         {
             return Path.Combine(PathOf("registry"), "LocalMachine", subKey.ToLowerInvariant().Replace('\\', '/'));
         }
 
-        /// <summary>Writes an HKLM key with one string value as Mono's registry emulation keeps it.</summary>
+        // An HKLM key with one string value, as Mono's registry emulation keeps it.
         public void SetValue(string subKey, string name, string value)
         {
             Directory.CreateDirectory(KeyFolder(subKey));
@@ -75,6 +74,12 @@ namespace InstallDBHelper.Tests
         }
 
         public void Dispose()
+        {
+            StopEngines();
+            Directory.Delete(Folder, true);
+        }
+
+        public void StopEngines()
         {
             foreach (var pidFile in Directory.GetFiles(Folder, "sqlservr.pid", SearchOption.AllDirectories))
             {
@@ -91,7 +96,6 @@ namespace InstallDBHelper.Tests
                     // The engine has stopped already.
                 }
             }
-            Directory.Delete(Folder, true);
         }
     }
 }

@@ -43,6 +43,7 @@ namespace InstallDBHelper.Tests
             var mdf = run.WriteFile("Sales.mdf", "data");
             Assert.Equal(-1, run.Run("/installDatabase", mdf, "Sales", "SQLEXPRESS"));
             Assert.Equal(0, run.Run("/installServer", "SQLEXPRESS", Configuration, Configuration));
+            run.StopEngines();
             Assert.Equal(-1, run.Run("/installDatabase", run.PathOf("Missing.mdf"), "Missing", "SQLEXPRESS"));
 
             Assert.Equal(0, run.Run("/installDatabase", mdf, "Sales", "SQLEXPRESS"));

@@ -1,11 +1,9 @@
-// Stand-in for the SQL Server 2012 engine and SQL Server Browser of one instance, for runs on a machine
-// without SQL Server. `net start MSSQL$<instance>` (stubs/net) runs it as `sqlservr.exe start MSSQL$<instance>`:
-// it starts itself as that instance's engine (`sqlservr.exe -s<instance>`) in the background and returns once
-// the engine listens, or says that the engine runs already and exits 2. The engine speaks TDS on 127.0.0.1 at a
-// port of its choosing and answers SQL Server Browser's query for the instance on UDP 127.0.0.1:1434. It keeps
-// the sa password and the attached databases in master.txt in the instance's DATA folder (the password on the
-// first line, then a "name<TAB>mdf file" line for each database), and its process id in sqlservr.pid beside it.
-// It answers only what InstallDBHelper sends: a login as sa, with the password change of
+// Stand-in for the SQL Server 2012 engine and SQL Server Browser of one instance. The `net` stand-in runs it
+// as `sqlservr.exe start MSSQL$<instance>`: it starts itself as the engine (`sqlservr.exe -s<instance>`) in the
+// background and returns once that listens, or exits 2 when the engine runs already. The engine speaks TDS on
+// 127.0.0.1 at a port of its choosing and answers the Browser's query on UDP 127.0.0.1:1434. In the instance's
+// DATA folder it keeps master.txt (the sa password, then a "name<TAB>mdf file" line a database) and
+// sqlservr.pid. It answers only what InstallDBHelper sends: a login as sa, the password change of
 // SqlConnection.ChangePassword, the sys.databases query and sp_attach_db.
 
 using System;
@@ -40,11 +38,10 @@ internal static class SqlServr
             return 1;
         }
         _master = Path.Combine(root, "DATA", "master.txt");
-        var pidFile = Path.Combine(root, "DATA", "sqlservr.pid");
 
         if (start)
         {
-            if (File.Exists(pidFile) && IsRunning(int.Parse(File.ReadAllText(pidFile))))
+            if (IsRunning(instance))
             {
                 Console.WriteLine("The requested service has already been started.");
                 return 2;
@@ -62,7 +59,7 @@ internal static class SqlServr
         var browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
         var port = ((IPEndPoint) listener.LocalEndpoint).Port;
         new Thread(() => Browse(browser, instance, port)) {IsBackground = true}.Start();
-        File.WriteAllText(pidFile, Process.GetCurrentProcess().Id.ToString());
+        File.WriteAllText(Path.Combine(root, "DATA", "sqlservr.pid"), Process.GetCurrentProcess().Id.ToString());
         Console.WriteLine("The SQL Server ({0}) service was started successfully.", instance);
         while (true)
         {
@@ -71,15 +68,24 @@ internal static class SqlServr
         }
     }
 
-    private static bool IsRunning(int processId)
+    // Running: the instance answers SQL Server Browser's query.
+    private static bool IsRunning(string instance)
     {
-        try
+        using (var browser = new UdpClient())
         {
-            return !Process.GetProcessById(processId).HasExited;
-        }
-        catch (ArgumentException)
-        {
-            return false;
+            browser.Client.ReceiveTimeout = 2000;
+            browser.Connect(IPAddress.Loopback, 1434);
+            var request = new byte[] {4}.Concat(Encoding.ASCII.GetBytes(instance)).ToArray();
+            browser.Send(request, request.Length);
+            try
+            {
+                var engine = new IPEndPoint(IPAddress.Any, 0);
+                return browser.Receive(ref engine)[0] == 5;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
     }
 
