@@ -35,13 +35,12 @@ internal static class SqlSetup
 
         var root = Path.Combine(Path.GetFullPath(instanceDir ?? "."), "MSSQL11." + instance, "MSSQL");
         var data = Directory.CreateDirectory(Path.Combine(root, "DATA")).FullName;
-        Directory.CreateDirectory(Path.Combine(root, "Backup"));
+        var backup = Directory.CreateDirectory(Path.Combine(root, "Backup")).FullName;
         const string sqlServerKey = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
         SetValue(sqlServerKey + @"Instance Names\SQL", instance, "MSSQL11." + instance);
         Registry.LocalMachine.CreateSubKey(sqlServerKey + "110").Close();
         SetValue(sqlServerKey + "MSSQL11." + instance + @"\Setup", "SQLDataRoot", root);
-        SetValue(sqlServerKey + "MSSQL11." + instance + @"\MSSQLServer", "BackupDirectory",
-            Path.Combine(root, "Backup"));
+        SetValue(sqlServerKey + "MSSQL11." + instance + @"\MSSQLServer", "BackupDirectory", backup);
 
         // The engine stand-in keeps the sa password on the first line of master.txt; an upgrade keeps it.
         var master = Path.Combine(data, "master.txt");

@@ -227,8 +227,7 @@ internal static class SqlServr
 
         lock (MasterLock)
         {
-            var master = File.ReadAllLines(_master).ToList();
-            var databases = master.Skip(1).Select(line => line.Split('\t')[0]).ToList();
+            var databases = File.ReadAllLines(_master).Skip(1).Select(line => line.Split('\t')[0]).ToList();
             if (procedure == "sp_executesql" && values[0].Contains("sys.databases"))
             {
                 // One INT column: how many databases have the name in the last parameter.
