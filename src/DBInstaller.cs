@@ -193,7 +193,7 @@ namespace InstallDBHelper
             }
             return
                 Utility.StartProcessAndWait(installExePath,
-                    string.Format("/norestart /passive"));
+                    "/norestart /passive");
         }
 
         private bool InstallDotNet2()
