@@ -221,7 +221,7 @@ namespace InstallDBHelper
                 // IsSqlServer2012Installed takes no instance, so it is a machine-wide test. An
                 // instance that is present on a machine without 2012 is taken through the upgrade
                 // configuration file.
-                if ((SqlDataFileHelper.IsSqlServer2012Installed()) && (instanceAlreadyInstalled))
+                if (SqlDataFileHelper.IsSqlServer2012Installed() && instanceAlreadyInstalled)
                 {
                     Utility.LogMsg(
                         string.Format("SQL Server 2012 Server Instance [{0}] is already installed on this machine",
